@@ -1,0 +1,202 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace LS25Bruecke.Tests
+{
+    /// <summary>Startet das Programm wie ein Benutzer: Programm.Main auf einem eigenen UI-Thread.</summary>
+    internal sealed class Lauf : IDisposable
+    {
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+        public Hauptfenster Fenster;
+        private readonly Thread ui;
+
+        /// <summary>Wie Programm.Main es tut: Application.Run(new Hauptfenster(hintergrund)).</summary>
+        public Lauf(bool hintergrund = false)
+        {
+            ui = Starten(() => { Fenster = new Hauptfenster(hintergrund); Application.Run(Fenster); });
+            Warten(() => Fenster != null && Fenster.IsHandleCreated, "Hauptfenster");
+        }
+
+        /// <summary>Programm.Main selbst; das Fenster ist erst zu finden, wenn es sichtbar ist.</summary>
+        public Lauf(string[] args)
+        {
+            ui = Starten(() => Programm.Main(args));
+        }
+
+        private static Thread Starten(ThreadStart start)
+        {
+            var thread = new Thread(start) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        }
+
+        public bool Sichtbar()
+        {
+            Fenster = Fenster ?? Application.OpenForms.OfType<Hauptfenster>().FirstOrDefault();
+            return Fenster != null && Im(() => Fenster.Visible);
+        }
+
+        /// <summary>Ein neuer leerer Datenordner, über LS25_BRUECKE_DATEN eingestellt, mit Einstellungen (JSON) oder ohne.</summary>
+        public static string Daten(string json)
+        {
+            string ordner = Path.Combine(Path.GetTempPath(), "ls25-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ordner);
+            if (json != null) File.WriteAllText(Path.Combine(ordner, "bruecke.json"), json);
+            Environment.SetEnvironmentVariable("LS25_BRUECKE_DATEN", ordner);
+            Environment.SetEnvironmentVariable("LS25_BRUECKE_ALT_SUCHE", "0");
+            Environment.SetEnvironmentVariable("LS25_BRUECKE_TESTSEITE", null);
+            Environment.SetEnvironmentVariable("STUB_PROTOKOLL", Path.Combine(ordner, "stubs.txt"));
+            return ordner;
+        }
+
+        public static void Warten(Func<bool> bedingung, string was, int sekunden = 20)
+        {
+            var ende = DateTime.Now.AddSeconds(sekunden);
+            while (DateTime.Now < ende)
+            {
+                try { if (bedingung()) return; } catch (InvalidOperationException) { }
+                Thread.Sleep(100);
+            }
+            Assert.Fail("Nicht eingetreten: " + was);
+        }
+
+        public T Im<T>(Func<T> f)
+        {
+            return (T)Fenster.Invoke(f);
+        }
+
+        public void Im(Action a)
+        {
+            Fenster.Invoke(a);
+        }
+
+        public object Feld(string name)
+        {
+            return Im(() => typeof(Hauptfenster).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Fenster));
+        }
+
+        public T Element<T>(string name) where T : Control
+        {
+            return (T)Feld(name);
+        }
+
+        public object Aufruf(string name, params object[] werte)
+        {
+            return Im(() => typeof(Hauptfenster).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Fenster, werte));
+        }
+
+        /// <summary>Wert und Unterzeile einer Statuskarte.</summary>
+        public string Karte(string name)
+        {
+            object karte = Feld(name);
+            Func<string, string> lesen = n => (string)typeof(Karte).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(karte);
+            return Im(() => lesen("wert") + " | " + lesen("unter"));
+        }
+
+        public void Klicken(Control element)
+        {
+            Im(() =>
+            {
+                var link = element as LinkLabel;
+                if (element is Button) ((Button)element).PerformClick();
+                else if (link != null) typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                else typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(element, new object[] { EventArgs.Empty });
+            });
+        }
+
+        public void Menue(string text)
+        {
+            var tray = (NotifyIcon)Feld("tray");
+            Im(() => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
+        }
+
+        public bool Laeuft
+        {
+            get { return Feld("kind") != null; }
+        }
+
+        /// <summary>Der Node-Prozess der Brücke, sobald er seine bruecke.pid geschrieben hat.</summary>
+        public int BrueckePid()
+        {
+            string datei = Path.Combine(Programm.DatenOrdner, "bruecke.pid");
+            Warten(() => File.Exists(datei) && File.ReadAllText(datei).Trim() != "", "bruecke.pid");
+            return int.Parse(File.ReadAllText(datei).Trim());
+        }
+
+        /// <summary>Beantwortet den nächsten Dialog (Meldung oder eigenes Fenster) mit der Aktion.</summary>
+        public static void Dialog(Func<Form, bool> welcher, Action<Form> aktion)
+        {
+            Form dialog = null;
+            Warten(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => welcher(f) && f.Visible)) != null, "Dialog");
+            dialog.Invoke(new Action(() => aktion(dialog)));
+        }
+
+        public static bool IstMeldung(Form f)
+        {
+            return f.GetType().Name == "MessageBoxForm";
+        }
+
+        public static string StubProtokoll()
+        {
+            string datei = Environment.GetEnvironmentVariable("STUB_PROTOKOLL");
+            return File.Exists(datei) ? File.ReadAllText(datei) : "";
+        }
+
+        // Andere Programmstarts (und die Deinstallation) beenden das Programm über dieses Ereignis
+        public void Dispose()
+        {
+            // Ein Fenster, das anders geschlossen wurde, lässt seinen Horcher zurück; das Signal
+            // beendet ihn, und ein nicht abgenommenes Signal wird zurückgenommen.
+            using (var beenden = new EventWaitHandle(false, EventResetMode.AutoReset, Programm.Kennung + "-Beenden"))
+            {
+                if (!ui.IsAlive) { beenden.Set(); Thread.Sleep(300); beenden.WaitOne(0); return; }
+                beenden.Set();
+                Assert.True(ui.Join(20000), "Programm endet nicht");
+            }
+        }
+    }
+
+    /// <summary>Der Stand-in der Leitstelle aus stubs/leitstelle auf einem freien Port.</summary>
+    internal sealed class Leitstelle : IDisposable
+    {
+        public readonly int Port;
+        private readonly Process node;
+
+        public Leitstelle(string schluessel, int port = 0)
+        {
+            if (port == 0)
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                port = ((IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+            }
+            Port = port;
+            node = Process.Start(new ProcessStartInfo("node", "\"" + Path.Combine(Lauf.Stubs, "leitstelle", "leitstelle.js") + "\" " + port + " " + schluessel)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true
+            });
+            Assert.Contains("127.0.0.1:" + port, node.StandardOutput.ReadLine());
+        }
+
+        public string Adresse
+        {
+            get { return "http://127.0.0.1:" + Port; }
+        }
+
+        public void Dispose()
+        {
+            node.Kill();
+            node.WaitForExit();
+        }
+    }
+}
