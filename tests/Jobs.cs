@@ -170,6 +170,7 @@ namespace LS25Bruecke.Tests
                 lauf.Menue("Beenden");
                 Lauf.Warten(() => lauf.Fenster.IsDisposed, "Programmende");
                 Lauf.Warten(() => { try { return System.Diagnostics.Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return true; } }, "Ende der Brücke");
+                Lauf.HorcherBeenden();
             }
         }
 
@@ -358,6 +359,55 @@ namespace LS25Bruecke.Tests
                 lauf.Klicken(link);
                 Lauf.Warten(() => Lauf.StubProtokoll().Contains("explorer.exe: " + daten), "explorer");
             }
+        }
+
+        [Fact]
+        public void J16_Deinstallieren_beendet_entfernt_Autostart_und_Programmordner()
+        {
+            // Eine Kopie des Programms in eigener AppDomain: dort ist sie der Programmordner
+            string daten = Lauf.Daten(Einstellungen("http://127.0.0.1:9", "k"));
+            string kopie = Directory.CreateDirectory(Path.Combine(daten, "programm")).FullName;
+            foreach (var datei in new[] { typeof(Programm).Assembly.Location, typeof(Jobs).Assembly.Location })
+                File.Copy(datei, Path.Combine(kopie, Path.GetFileName(datei)));
+            var domaene = AppDomain.CreateDomain("Kopie", null, new AppDomainSetup { ApplicationBase = kopie });
+            Environment.SetEnvironmentVariable("LS25_BRUECKE_DATEN", null);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", daten);
+            File.Copy(Path.Combine(daten, "bruecke.json"), Path.Combine(Directory.CreateDirectory(Programm.DatenOrdner).FullName, "bruecke.json"));
+            try
+            {
+                domaene.DoCallBack(DeinstallierenMitJa);
+                Assert.True(File.Exists(Path.Combine(kopie, "LS25Bruecke.exe")), "ohne Markierungsdatei bleibt alles");
+
+                File.WriteAllText(Path.Combine(kopie, "ls25-bruecke-installation.txt"), "");
+                Hauptfenster.AutostartSetzen(true);
+                using (var laufend = new Lauf(new[] { "--hintergrund" }))
+                {
+                    Lauf.Warten(() => File.Exists(Path.Combine(Programm.DatenOrdner, "bruecke.pid")), "laufende Brücke");
+                    domaene.DoCallBack(DeinstallierenMitJa);
+                    Lauf.Warten(() => laufend.Beendet, "laufendes Programm beendet");
+                }
+                Assert.Null(Run());
+                Assert.False(Directory.Exists(kopie));
+            }
+            finally
+            {
+                AppDomain.Unload(domaene);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            }
+        }
+
+        // In der Domäne der Kopie: Programm.Main("--deinstallieren"), jede Meldung mit Ja/OK beantwortet
+        public static void DeinstallierenMitJa()
+        {
+            var antworten = new Timer { Interval = 200 };
+            antworten.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => Lauf.IstMeldung(f) && f.Visible).ToArray())
+                    f.DialogResult = DialogResult.Yes;
+            };
+            antworten.Start();
+            Programm.Main(new[] { "--deinstallieren" });
+            antworten.Dispose();
         }
     }
 }

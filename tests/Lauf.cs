@@ -39,6 +39,11 @@ namespace LS25Bruecke.Tests
             return thread;
         }
 
+        public bool Beendet
+        {
+            get { return !ui.IsAlive; }
+        }
+
         public bool Sichtbar()
         {
             Fenster = Fenster ?? Application.OpenForms.OfType<Hauptfenster>().FirstOrDefault();
@@ -151,17 +156,23 @@ namespace LS25Bruecke.Tests
             return File.Exists(datei) ? File.ReadAllText(datei) : "";
         }
 
+        /// <summary>
+        /// Nach einem Ende ohne Beenden-Signal (Menü "Beenden") wartet der Horcher des Fensters
+        /// noch auf die benannten Ereignisse; ein Signal beendet ihn, sonst nähme er späteren
+        /// Tests ihr Signal ab.
+        /// </summary>
+        public static void HorcherBeenden()
+        {
+            using (var beenden = EventWaitHandle.OpenExisting(Programm.Kennung + "-Beenden")) beenden.Set();
+            Thread.Sleep(500);
+        }
+
         // Andere Programmstarts (und die Deinstallation) beenden das Programm über dieses Ereignis
         public void Dispose()
         {
-            // Ein Fenster, das anders geschlossen wurde, lässt seinen Horcher zurück; das Signal
-            // beendet ihn, und ein nicht abgenommenes Signal wird zurückgenommen.
-            using (var beenden = new EventWaitHandle(false, EventResetMode.AutoReset, Programm.Kennung + "-Beenden"))
-            {
-                if (!ui.IsAlive) { beenden.Set(); Thread.Sleep(300); beenden.WaitOne(0); return; }
-                beenden.Set();
-                Assert.True(ui.Join(20000), "Programm endet nicht");
-            }
+            if (!ui.IsAlive) return;
+            using (var beenden = EventWaitHandle.OpenExisting(Programm.Kennung + "-Beenden")) beenden.Set();
+            Assert.True(ui.Join(20000), "Programm endet nicht");
         }
     }
 
