@@ -375,7 +375,7 @@ namespace LS25Bruecke.Tests
             File.Copy(Path.Combine(daten, "bruecke.json"), Path.Combine(Directory.CreateDirectory(Programm.DatenOrdner).FullName, "bruecke.json"));
             try
             {
-                domaene.DoCallBack(DeinstallierenMitJa);
+                domaene.DoCallBack(Lauf.DeinstallierenMitJa);
                 Assert.True(File.Exists(Path.Combine(kopie, "LS25Bruecke.exe")), "ohne Markierungsdatei bleibt alles");
 
                 File.WriteAllText(Path.Combine(kopie, "ls25-bruecke-installation.txt"), "");
@@ -383,7 +383,7 @@ namespace LS25Bruecke.Tests
                 using (var laufend = new Lauf(new[] { "--hintergrund" }))
                 {
                     Lauf.Warten(() => File.Exists(Path.Combine(Programm.DatenOrdner, "bruecke.pid")), "laufende Brücke");
-                    domaene.DoCallBack(DeinstallierenMitJa);
+                    domaene.DoCallBack(Lauf.DeinstallierenMitJa);
                     Lauf.Warten(() => laufend.Beendet, "laufendes Programm beendet");
                 }
                 Assert.Null(Run());
@@ -394,20 +394,6 @@ namespace LS25Bruecke.Tests
                 AppDomain.Unload(domaene);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             }
-        }
-
-        // In der Domäne der Kopie: Programm.Main("--deinstallieren"), jede Meldung mit Ja/OK beantwortet
-        public static void DeinstallierenMitJa()
-        {
-            var antworten = new Timer { Interval = 200 };
-            antworten.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => Lauf.IstMeldung(f) && f.Visible).ToArray())
-                    f.DialogResult = DialogResult.Yes;
-            };
-            antworten.Start();
-            Programm.Main(new[] { "--deinstallieren" });
-            antworten.Dispose();
         }
     }
 }

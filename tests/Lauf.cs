@@ -156,6 +156,20 @@ namespace LS25Bruecke.Tests
             return File.Exists(datei) ? File.ReadAllText(datei) : "";
         }
 
+        // In der Domäne der Kopie: Programm.Main("--deinstallieren"), jede Meldung mit Ja/OK beantwortet
+        public static void DeinstallierenMitJa()
+        {
+            var antworten = new System.Windows.Forms.Timer { Interval = 200 };
+            antworten.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => IstMeldung(f) && f.Visible).ToArray())
+                    f.DialogResult = DialogResult.Yes;
+            };
+            antworten.Start();
+            Programm.Main(new[] { "--deinstallieren" });
+            antworten.Dispose();
+        }
+
         /// <summary>
         /// Nach einem Ende ohne Beenden-Signal (Menü "Beenden") wartet der Horcher des Fensters
         /// noch auf die benannten Ereignisse; ein Signal beendet ihn, sonst nähme er späteren
