@@ -33,28 +33,13 @@ namespace LS25Bruecke
             Controls.Add(einleitung);
             y += Stil.S(48);
 
-            var adresse = Stil.Beschriftung("Adresse (Link) der Leitstelle", 9.5f, Stil.Text);
-            adresse.Font = Stil.Schrift(9.5f, FontStyle.Bold);
-            adresse.Location = new Point(x, y);
-            Controls.Add(adresse);
-            y += Stil.S(24);
-            feldAdresse = Stil.Feld();
+            feldAdresse = Eingabe("Adresse (Link) der Leitstelle", x, y, breite);
             feldAdresse.Text = "https://leitstelle.example";
-            feldAdresse.SetBounds(x, y, breite, Stil.S(28));
-            Controls.Add(feldAdresse);
-            y += Stil.S(40);
-
-            var schluessel = Stil.Beschriftung("Brücken-Schlüssel", 9.5f, Stil.Text);
-            schluessel.Font = Stil.Schrift(9.5f, FontStyle.Bold);
-            schluessel.Location = new Point(x, y);
-            Controls.Add(schluessel);
-            y += Stil.S(24);
-            feldSchluessel = Stil.Feld();
+            y += Stil.S(64);
+            feldSchluessel = Eingabe("Brücken-Schlüssel", x, y, breite);
             feldSchluessel.UseSystemPasswordChar = true;
             feldSchluessel.AccessibleName = "Brücken-Schlüssel";
-            feldSchluessel.SetBounds(x, y, breite, Stil.S(28));
-            Controls.Add(feldSchluessel);
-            y += Stil.S(36);
+            y += Stil.S(60);
 
             fehler = Stil.Beschriftung("", 9.5f, Stil.Rot);
             fehler.Location = new Point(x, y);
@@ -72,6 +57,19 @@ namespace LS25Bruecke
 
             ok.Click += (s, e) => Speichern();
             Shown += (s, e) => Stil.DunklerTitel(this);
+        }
+
+        // Feldname in Fett, darunter das Eingabefeld
+        private TextBox Eingabe(string name, int x, int y, int breite)
+        {
+            var l = Stil.Beschriftung(name, 9.5f, Stil.Text);
+            l.Font = Stil.Schrift(9.5f, FontStyle.Bold);
+            l.Location = new Point(x, y);
+            Controls.Add(l);
+            var feld = Stil.Feld();
+            feld.SetBounds(x, y + Stil.S(24), breite, Stil.S(28));
+            Controls.Add(feld);
+            return feld;
         }
 
         // Erst wenn die Einstellungen vollständig sind, wird gespeichert und der Dialog geschlossen
