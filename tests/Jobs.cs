@@ -204,21 +204,22 @@ namespace LS25Bruecke.Tests
             string daten = Lauf.Daten(null);
             string mod = Directory.CreateDirectory(Path.Combine(daten, "mod")).FullName;
             File.WriteAllText(Path.Combine(mod, "anlagen.xml"), "<anlagen/>");
+            // Eine andere Brücke hat sich zuerst gemeldet: diese steht in Bereitschaft
             var leitstelle = new Leitstelle("k");
             int port = leitstelle.Port;
+            using (var web = new System.Net.WebClient())
+                web.UploadString(leitstelle.Adresse + "/api/bruecke", "{\"name\":\"PC B\",\"schluessel\":\"k\"}");
             File.WriteAllText(Path.Combine(daten, "bruecke.json"), Einstellungen(leitstelle.Adresse, "k", ",\"name\":\"PC A\",\"ordner\":\"" + mod + "\""));
             using (var lauf = new Lauf())
             {
+                Lauf.Warten(() => lauf.Karte("karteLeitstelle") == "Bereitschaft | Aktiv ist gerade: PC B", "Bereitschaft");
+
+                // Eine neue Leitstelle: diese Brücke meldet sich als erste
+                leitstelle.Dispose();
+                leitstelle = new Leitstelle("k", port);
                 Lauf.Warten(() => lauf.Karte("karteLeitstelle") == "Verbunden | " + leitstelle.Adresse, "Verbunden");
                 Lauf.Warten(() => lauf.Karte("karteSpiel").StartsWith("Spiel läuft"), "Spiel läuft");
                 Assert.Equal("LS25-Brücke – verbunden · LS25 läuft", lauf.Im(() => ((NotifyIcon)lauf.Feld("tray")).Text));
-
-                // Eine andere Brücke meldet sich zuerst bei einer neuen Leitstelle
-                leitstelle.Dispose();
-                leitstelle = new Leitstelle("k", port);
-                using (var web = new System.Net.WebClient())
-                    web.UploadString(leitstelle.Adresse + "/api/bruecke", "{\"name\":\"PC B\",\"schluessel\":\"k\"}");
-                Lauf.Warten(() => lauf.Karte("karteLeitstelle") == "Bereitschaft | Aktiv ist gerade: PC B", "Bereitschaft");
 
                 leitstelle.Dispose();
                 Lauf.Warten(() => lauf.Karte("karteLeitstelle") == "Keine Verbindung | Leitstelle nicht erreichbar – Internet/Adresse prüfen", "Keine Verbindung");

@@ -141,7 +141,8 @@ namespace LS25Bruecke.Tests
         public static void Dialog(Func<Form, bool> welcher, Action<Form> aktion)
         {
             Form dialog = null;
-            Warten(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => welcher(f) && f.Visible)) != null, "Dialog");
+            // Erst wenn der Dialog modal läuft, schließt ihn ein DialogResult
+            Warten(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => welcher(f) && f.Visible && f.Modal)) != null, "Dialog");
             dialog.Invoke(new Action(() => aktion(dialog)));
         }
 
@@ -162,7 +163,7 @@ namespace LS25Bruecke.Tests
             var antworten = new System.Windows.Forms.Timer { Interval = 200 };
             antworten.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => IstMeldung(f) && f.Visible).ToArray())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => IstMeldung(f) && f.Visible && f.Modal).ToArray())
                     f.DialogResult = DialogResult.Yes;
             };
             antworten.Start();
