@@ -307,7 +307,7 @@ namespace LS25Bruecke.Tests
                 // Unvollständige Datei: Meldung, nichts übernommen
                 File.WriteAllText(Path.Combine(alt, "bruecke.json"), "{\"leitstelle\":\"http://x\"}");
                 lauf.Fenster.BeginInvoke(new Action(() => lauf.Aufruf("AusAlterBrueckeUebernehmen", alt, false)));
-                Lauf.Dialog(Lauf.IstMeldung, f => f.Close());
+                Lauf.Dialog(Lauf.IstMeldung, f => f.DialogResult = DialogResult.OK);
                 Assert.Equal("altschluessel", Konfig.Laden(Path.Combine(daten, "bruecke.json")).Hole("schluessel"));
             }
         }

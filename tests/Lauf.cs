@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,32 +17,50 @@ namespace LS25Bruecke.Tests
     {
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
         public Hauptfenster Fenster;
-        private readonly Thread ui;
+
+        // Ein einziger UI-Thread für alle Läufe: Mono-WinForms verliert nach dem Ende des ersten
+        // UI-Threads mitunter das Ende der Nachrichtenschleife eines späteren (nach einer Meldung).
+        private static readonly BlockingCollection<Action> auftraege = new BlockingCollection<Action>();
+        private static Thread ui;
+        private readonly ManualResetEvent fertig = new ManualResetEvent(false);
+        private Exception fehler;
 
         /// <summary>Wie Programm.Main es tut: Application.Run(new Hauptfenster(hintergrund)).</summary>
         public Lauf(bool hintergrund = false)
         {
-            ui = Starten(() => { Fenster = new Hauptfenster(hintergrund); Application.Run(Fenster); });
-            Warten(() => Fenster != null && Fenster.IsHandleCreated, "Hauptfenster");
+            Starten(() => { Fenster = new Hauptfenster(hintergrund); Application.Run(Fenster); });
+            Warten(() => (Fenster != null && Fenster.IsHandleCreated) || Beendet, "Hauptfenster");
+            Assert.Null(fehler);
         }
 
         /// <summary>Programm.Main selbst; das Fenster ist erst zu finden, wenn es sichtbar ist.</summary>
         public Lauf(string[] args)
         {
-            ui = Starten(() => Programm.Main(args));
+            Starten(() => Programm.Main(args));
         }
 
-        private static Thread Starten(ThreadStart start)
+        private void Starten(Action lauf)
         {
-            var thread = new Thread(start) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return thread;
+            lock (auftraege)
+            {
+                if (ui == null)
+                {
+                    ui = new Thread(() => { foreach (Action auftrag in auftraege.GetConsumingEnumerable()) auftrag(); }) { IsBackground = true };
+                    ui.SetApartmentState(ApartmentState.STA);
+                    ui.Start();
+                }
+            }
+            auftraege.Add(() =>
+            {
+                try { lauf(); }
+                catch (Exception e) { fehler = e; }
+                finally { fertig.Set(); }
+            });
         }
 
         public bool Beendet
         {
-            get { return !ui.IsAlive; }
+            get { return fertig.WaitOne(0); }
         }
 
         public bool Sichtbar()
@@ -185,9 +204,9 @@ namespace LS25Bruecke.Tests
         // Andere Programmstarts (und die Deinstallation) beenden das Programm über dieses Ereignis
         public void Dispose()
         {
-            if (!ui.IsAlive) return;
+            if (Beendet) return;
             using (var beenden = EventWaitHandle.OpenExisting(Programm.Kennung + "-Beenden")) beenden.Set();
-            Assert.True(ui.Join(20000), "Programm endet nicht");
+            Assert.True(fertig.WaitOne(20000), "Programm endet nicht");
         }
     }
 
