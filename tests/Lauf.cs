@@ -12,7 +12,7 @@ using Xunit;
 
 namespace LS25Bruecke.Tests
 {
-    /// <summary>Startet das Programm wie ein Benutzer: Programm.Main auf einem eigenen UI-Thread.</summary>
+    /// <summary>Startet das Programm wie ein Benutzer: Programm.Main (oder dessen Application.Run) auf dem UI-Thread der Tests.</summary>
     internal sealed class Lauf : IDisposable
     {
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
