@@ -131,9 +131,8 @@ namespace LS25Bruecke.Tests
             Im(() =>
             {
                 var link = element as LinkLabel;
-                if (element is Button) ((Button)element).PerformClick();
-                else if (link != null) typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-                else typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(element, new object[] { EventArgs.Empty });
+                if (link == null) ((Button)element).PerformClick();
+                else typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
             });
         }
 
