@@ -530,10 +530,10 @@ namespace LS25Bruecke
         {
             // Returns early until the label has been created.
             if (zielAdresse == null) return;
-            bool passt;
-            string klar = Programm.LeitstelleBeschreibung(feldAdresse.Text, out passt);
+            bool warnung;
+            string klar = Programm.LeitstelleBeschreibung(feldAdresse.Text, out warnung);
             zielAdresse.Text = klar == "" ? "" : "→  " + klar;
-            zielAdresse.ForeColor = klar == "" ? Stil.Dim : (passt ? Stil.Gelb : Stil.Gruen);
+            zielAdresse.ForeColor = klar == "" ? Stil.Dim : (warnung ? Stil.Gelb : Stil.Gruen);
         }
 
         private static bool AutostartAn()

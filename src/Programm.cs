@@ -79,12 +79,12 @@ namespace LS25Bruecke
         }
 
         /// <summary>
-        /// Beschreibt, wohin eine Adresse in der Leitstelle führt. passt ist true, wenn die Zeile
+        /// Beschreibt, wohin eine Adresse in der Leitstelle führt. warnung ist true, wenn die Zeile
         /// als Warnung (gelb) erscheinen soll.
         /// </summary>
-        public static string LeitstelleBeschreibung(string adresse, out bool passt)
+        public static string LeitstelleBeschreibung(string adresse, out bool warnung)
         {
-            passt = true;
+            warnung = true;
             adresse = (adresse ?? "").Trim();
             if (adresse == "") return "";
             Uri ziel;
@@ -92,7 +92,7 @@ namespace LS25Bruecke
                 return "Keine gültige Adresse – sie muss mit https:// beginnen";
             var m = Regex.Match(ziel.AbsolutePath, "^/l/([^/]+)");
             if (!m.Success) return "Führt zur Startseite von " + ziel.Host + ", nicht zu einer bestimmten Leitstelle";
-            passt = false;
+            warnung = false;
             return "Leitstelle \"" + Uri.UnescapeDataString(m.Groups[1].Value) + "\" auf " + ziel.Host;
         }
     }

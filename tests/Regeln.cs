@@ -28,9 +28,9 @@ namespace LS25Bruecke.Tests
         [InlineData("ftp://leitstelle.example/l/x", "Keine gültige Adresse – sie muss mit https:// beginnen", true)]
         public void LeitstelleBeschreibung_je_Art_der_Adresse(string adresse, string zeile, bool gelb)
         {
-            bool passt;
-            Assert.Equal(zeile, Programm.LeitstelleBeschreibung(adresse, out passt));
-            if (zeile != "") Assert.Equal(gelb, passt);
+            bool warnung;
+            Assert.Equal(zeile, Programm.LeitstelleBeschreibung(adresse, out warnung));
+            if (zeile != "") Assert.Equal(gelb, warnung);
         }
 
         [Fact]
