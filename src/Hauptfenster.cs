@@ -899,8 +899,8 @@ namespace LS25Bruecke
         /// </summary>
         private void Ausgabe(string zeile)
         {
-            MethodInvoker erguss = () => Protokoll(zeile);
-            try { BeginInvoke(erguss); } catch { }
+            MethodInvoker protokollieren = () => Protokoll(zeile);
+            try { BeginInvoke(protokollieren); } catch { }
             var m = Regex.Match(zeile, @"Mod-Ordner: (.+)$");
             if (m.Success) modOrdner = m.Groups[1].Value.Trim();
         }
