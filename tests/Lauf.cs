@@ -36,6 +36,8 @@ namespace LS25Bruecke.Tests
         /// <summary>Programm.Main selbst; das Fenster ist erst zu finden, wenn es sichtbar ist.</summary>
         public Lauf(string[] args)
         {
+            // Die Mutex eines früheren Programm.Main im selben Prozess besteht, bis der GC sie einsammelt
+            Warten(() => { GC.Collect(); GC.WaitForPendingFinalizers(); bool frei; using (new Mutex(false, Programm.Kennung, out frei)) return frei; }, "Mutex frei");
             Starten(() => Programm.Main(args));
         }
 
